@@ -180,7 +180,7 @@ namespace PhotoSizer {
             RunView first = await WaitRun();
             JobResult r = first.FirstResult;
             // 100 KB here is 102,400 bytes.
-            Check(r != null && r.Outcome == JobOutcome.Ok && r.Bytes <= 100 * 1024,
+            Check(r != null && r.Outcome == Outcome.Target && r.Bytes <= 100 * 1024,
                 "100 KB target met: " + (r == null ? "no result" : Formats.Bytes(r.Bytes) + " " + r.Size));
             await Snap("result");
 

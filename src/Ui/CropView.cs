@@ -28,7 +28,7 @@ namespace PhotoSizer.Ui
         /// </summary>
         private readonly Image _image = new Image { Stretch = Stretch.Fill, FlowDirection = FlowDirection.LeftToRight };
         private readonly Canvas _overlay = new Canvas { Background = Brushes.Transparent, FlowDirection = FlowDirection.LeftToRight };
-        private readonly TextBlock _size = W.T("", 13, align: TextAlignment.Center, co: Brushes.White);
+        private readonly TextBlock _size = W.T("", 13, align: TextAlignment.Center, fg: Brushes.White);
         private readonly WrapPanel _ratios = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center };
         private bool _moving;
         private bool? _right;
@@ -60,7 +60,7 @@ namespace PhotoSizer.Ui
             // A full-photo crop is reported as null.
             var apply_ = W.Button(L.T("apply"), () => { _apply(_turns, _rect.IsFull ? (CropRect?)null : _rect); Shell.I.Back(); });
             apply_.Width = 320;
-            var bar = W.Col(W.M(_size, 0, 0, 0, 10), _ratios, W.M(apply_, t: 8));
+            var bar = W.Col(W.M(_size, 0, 0, 0, 10), _ratios, W.M(apply_, top: 8));
             bar.Margin = new Thickness(24, 8, 24, 20);
             bar.HorizontalAlignment = HorizontalAlignment.Center;
             DockPanel.SetDock(bar, Dock.Bottom);

@@ -19,7 +19,7 @@ namespace PhotoSizer.Ui
     public static class SizeDialog
     {
         /// <summary>null = cancelled.</summary>
-        public static int? Ask(Window owner, int? initialKb, string title)
+        public static int? Ask(Window owner, int? initialKb, string title = null)
         {
             // Opens in MB only when the value is at least 1024 KB and a whole multiple of it, so
             // 2048 shows as "2" MB while 1536 stays "1536" KB.
@@ -39,7 +39,7 @@ namespace PhotoSizer.Ui
                 ShowInTaskbar = false,
             };
 
-            var error = W.M(W.T("", 12, color: Theme.Warn, center: true), mt: 6);
+            var error = W.M(W.T("", 12, fg: Theme.Warn, align: TextAlignment.Center), top: 6);
 
             // The box holds the value in the chosen unit, and any edit clears the error line.
             TextBox box = W.Number(initialKb is { } v ? (mb ? v / Formats.Kb : v).ToString() : "", 130, _ => error.Text = "");
@@ -81,10 +81,10 @@ namespace PhotoSizer.Ui
             // children.
             win.Content = W.M(W.Col(
                 W.T(title ?? T("enterSize"), 16, bold: true),
-                W.M(W.Row(box, unit), mt: 14),
+                W.M(W.Row(box, unit), top: 14),
                 error,
-                W.M(W.Row(W.M(W.Button(T("cancel"), Cancel, false), mr: 10),
-                          W.Button(T("apply"), Ok, true)), mt: 16)), 24, 20, 24, 20);
+                W.M(W.Row(W.M(W.Button(T("cancel"), Cancel, false), right: 10),
+                          W.Button(T("apply"), Ok, true)), top: 16)), 24, 20, 24, 20);
             ((StackPanel)((StackPanel)win.Content).Children[3]).HorizontalAlignment = HorizontalAlignment.Right;
 
             // Selecting all the text lets typing replace the initial value.

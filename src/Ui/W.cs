@@ -78,16 +78,16 @@ namespace PhotoSizer.Ui
         /// <summary>Icon + text side by side in the foreground colour, vertically centred —
         /// the icon sits ON the text, not above it, so it reads as part of the word.</summary>
         public static StackPanel IconText(string icon, string text, Brush fg, double size = 15, bool bold = true)
-            => Row(Icon(icon, fg, size + 3).M(r: 8), T(text, size, bold, fg, false));
+            => Row(Icon(icon, fg, size + 3).M(right: 8), T(text, size, bold, fg, false));
 
         /// <summary>
         /// Returns the same element so calls can chain. The whole margin is replaced, and any side
         /// not given becomes 0.
         /// </summary>
-        public static T M<T>(this T el, double l = 0, double t = 0, double r = 0, double b = 0)
+        public static T M<T>(this T el, double left = 0, double top = 0, double right = 0, double bottom = 0)
             where T : FrameworkElement
         {
-            el.Margin = new Thickness(l, t, r, b);
+            el.Margin = new Thickness(left, top, right, bottom);
             return el;
         }
 
@@ -160,7 +160,7 @@ namespace PhotoSizer.Ui
         };
 
         public static TextBlock Section(string text) =>
-            T(text, 13, true, Theme.Text).M(t: 18, b: 8);
+            T(text, 13, true, Theme.Text).M(top: 18, bottom: 8);
 
         public static WrapPanel Wrap(IEnumerable<UIElement> items)
         {
@@ -168,6 +168,8 @@ namespace PhotoSizer.Ui
             foreach (var i in items) wp.Children.Add(i);
             return wp;
         }
+
+        public static WrapPanel Wrap(params UIElement[] items) => Wrap((IEnumerable<UIElement>)items);
 
         /// <summary>Material text field, filled. Takes only digits, plus "." or "," when
         /// decimals are allowed; typed and pasted text alike.</summary>
