@@ -47,6 +47,25 @@ namespace PhotoSizer.Tests
             L.Set("en");
         }
 
+        [Theory]
+        [InlineData("ar")]
+        [InlineData("bn")]
+        public void TranslationsHaveEveryKeyWithItsPlaceholders(string locale)
+        {
+            Dictionary<string, string> en = Table("en"), other = Table(locale);
+            Assert.Equal(en.Keys.OrderBy(k => k), other.Keys.OrderBy(k => k));
+            foreach (var (key, text) in en)
+                Assert.True(Placeholders(text).SequenceEqual(Placeholders(other[key])), locale + ": " + key);
+
+            // The table is embedded, so the window shows it.
+            L.Set(locale);
+            Assert.Equal(other["apply"], L.T("apply"));
+            L.Set("en");
+        }
+
+        static IEnumerable<string> Placeholders(string text) =>
+            Regex.Matches(text, @"\{\w+\}").Select(m => m.Value).OrderBy(v => v);
+
         [Fact]
         public void EveryKeyTheCodeCallsIsInEnglish()
         {
