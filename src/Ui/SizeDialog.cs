@@ -42,7 +42,7 @@ namespace PhotoSizer.Ui
             var error = W.M(W.T("", 12, fg: Theme.Warn, align: TextAlignment.Center), top: 6);
 
             // The box holds the value in the chosen unit, and any edit clears the error line.
-            TextBox box = W.Number(initialKb is { } v ? (mb ? v / Formats.Kb : v).ToString() : "", 130, _ => error.Text = "");
+            TextBox box = W.Number(initialKb is { } v ? (mb ? v / Formats.Kb : v).ToString() : "", 130, _ => error.Text = "", decimals: true);
             box.KeyDown += (_, e) => { if (e.Key == Key.Return) Ok(); };
 
             var unit = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 0, 0, 0) };
