@@ -46,7 +46,7 @@ namespace PhotoSizer.Core
         /// <summary>null means settings.json beside the program's log.</summary>
         public Store(string path)
         {
-            _path = path ?? System.IO.Path.Combine(
+            _path = path ?? Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PrinoVik", "settings.json");
             // A missing or unreadable file leaves the defaults.
             try
@@ -61,7 +61,7 @@ namespace PhotoSizer.Core
 
         public void Save()
         {
-            string dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(_path));
+            string dir = Path.GetDirectoryName(Path.GetFullPath(_path));
             Directory.CreateDirectory(dir);
             File.WriteAllText(_path, JsonSerializer.Serialize(new Document { Settings = S, History = History }, Json));
         }
