@@ -49,7 +49,7 @@ namespace PhotoSizer.Ui
             Background = Theme.B("#0C0E12");
 
             var header = Shell.I.Header(L.T("cropRotate"),
-                W.IconButton("M15.55 5.55L11 1v3.07C7.06 4.56 4 7.920 4 12s3.05 7.44 7 7.93v-2.02c-2.84-.48-5-2.94-5-5.91s2.16-5.43 5-5.91V10l4.55-4.45zM19.93 11c-.17-1.39-.72-2.73-1.62-3.89l-1.42 1.42c.54.75.88 1.6 1.02 2.47h2.02zM13 17.9v2.02c1.39-.17 2.74-.71 3.9-1.61l-1.44-1.440c-.75.54-1.59.89-2.46 1.03zm3.89-2.42l1.42 1.41c.9-1.16 1.45-2.5 1.62-3.89h-2.02c-.14.87-.48 1.72-1.02 2.48z".Replace("7.920", "7.92").Replace("1.440c", "1.44c"),
+                W.IconButton("M15.55 5.55L11 1v3.07C7.06 4.56 4 7.92 4 12s3.05 7.44 7 7.93v-2.02c-2.84-.48-5-2.94-5-5.91s2.16-5.43 5-5.91V10l4.55-4.45zM19.93 11c-.17-1.39-.72-2.73-1.62-3.89l-1.42 1.42c.54.75.88 1.6 1.02 2.47h2.02zM13 17.9v2.02c1.39-.17 2.74-.71 3.9-1.61l-1.44-1.44c-.75.54-1.59.89-2.46 1.03zm3.89-2.42l1.42 1.41c.9-1.16 1.45-2.5 1.62-3.89h-2.02c-.14.87-.48 1.72-1.02 2.48z",
                     L.T("rotate"), () => { _turns = (_turns + 1) % 4; Turn(); }, Brushes.White),
                 W.IconButton("M12 5V1L7 6l5 5V7c3.31 0 6 2.69 6 6s-2.69 6-6 6-6-2.69-6-6H4c0 4.42 3.58 8 8 8s8-3.58 8-8-3.58-8-8-8z",
                     L.T("reset"), () => { _turns = 0; _aspect = null; Turn(); }, Brushes.White));
@@ -58,9 +58,9 @@ namespace PhotoSizer.Ui
             Children.Add(header);
 
             // A full-photo crop is reported as null.
-            var apply_ = W.Button(L.T("apply"), () => { _apply(_turns, _rect.IsFull ? (CropRect?)null : _rect); Shell.I.Back(); });
-            apply_.Width = 320;
-            var bar = W.Col(W.M(_size, 0, 0, 0, 10), _ratios, W.M(apply_, top: 8));
+            var applyButton = W.Button(L.T("apply"), () => { _apply(_turns, _rect.IsFull ? (CropRect?)null : _rect); Shell.I.Back(); });
+            applyButton.Width = 320;
+            var bar = W.Col(W.M(_size, 0, 0, 0, 10), _ratios, W.M(applyButton, top: 8));
             bar.Margin = new Thickness(24, 8, 24, 20);
             bar.HorizontalAlignment = HorizontalAlignment.Center;
             DockPanel.SetDock(bar, Dock.Bottom);
@@ -71,7 +71,7 @@ namespace PhotoSizer.Ui
             _stage.Children.Add(_overlay);
             _image.HorizontalAlignment = _overlay.HorizontalAlignment = HorizontalAlignment.Stretch;
             _image.VerticalAlignment = _overlay.VerticalAlignment = VerticalAlignment.Stretch;
-            _stage.SizeChanged += (s, e) => Layout2();
+            _stage.SizeChanged += (s, e) => FitStage();
             Children.Add(_stage);
 
             _overlay.MouseLeftButtonDown += Down;
@@ -113,7 +113,7 @@ namespace PhotoSizer.Ui
         private void ShowTurned()
         {
             _image.Source = Engine.Preview(_turned, 1800);
-            Layout2();
+            FitStage();
             DrawRatios();
         }
 
@@ -147,7 +147,7 @@ namespace PhotoSizer.Ui
             }
         }
 
-        private void Layout2()
+        private void FitStage()
         {
             double w = _stage.ActualWidth, h = _stage.ActualHeight;
             // Skips layout until the stage has a real size.
@@ -163,7 +163,7 @@ namespace PhotoSizer.Ui
         private void Paint()
         {
             double w = _overlay.Width, h = _overlay.Height;
-            // The overlay width stays NaN until Layout2 has run once.
+            // The overlay width stays NaN until FitStage has run once.
             if (double.IsNaN(w) || w < 2) return;
             _overlay.Children.Clear();
             // The crop is stored as 0..1 fractions of the turned photo, scaled here to overlay
