@@ -51,10 +51,10 @@ namespace PhotoSizer.Ui
             if (Single)
             {
                 var preview = new Border { Background = Theme.Card, CornerRadius = new CornerRadius(16), Padding = new Thickness(12), Child = _image };
-                var and = new DockPanel();
+                var previewColumn = new DockPanel();
                 DockPanel.SetDock(_info, Dock.Bottom); _info.Margin = new Thickness(4, 10, 0, 0);
-                and.Children.Add(_info); and.Children.Add(preview);
-                left = and;
+                previewColumn.Children.Add(_info); previewColumn.Children.Add(preview);
+                left = previewColumn;
             }
             else
             {
@@ -159,11 +159,11 @@ namespace PhotoSizer.Ui
             // Only the typed side is passed, so Resize derives the other from the image. A
             // 4000×3000 image with width 1000 gives a height of about 750.
             var d = Formats.Resize(_work.PixelWidth, _work.PixelHeight, width ? (int?)v : null, width ? (int?)null : v, null, true, 12000);
-            var other2 = (width ? d.Height : d.Width).ToString();
-            if (width) _h = other2; else _w = other2;
+            var otherText = (width ? d.Height : d.Width).ToString();
+            if (width) _h = otherText; else _w = otherText;
             // The partner is written only when its text differs. It is not focused, so its handler
             // just stores the text and does not recurse.
-            if (other.Text != other2) other.Text = other2;
+            if (other.Text != otherText) other.Text = otherText;
         }
 
         /// <summary>
@@ -305,10 +305,7 @@ namespace PhotoSizer.Ui
             // Auto is represented by a null format.
             var fmts = new List<UIElement> { W.Chip(L.T("formatAuto"), _spec.Format == null, () => { _spec.Format = null; Draw(); }) };
             foreach (OutFormat f in Enum.GetValues(typeof(OutFormat)))
-            {
-                var ff = f;
-                fmts.Add(W.Chip(Formats.Label(f), _spec.Format == f, () => { _spec.Format = ff; Draw(); }));
-            }
+                fmts.Add(W.Chip(Formats.Label(f), _spec.Format == f, () => { _spec.Format = f; Draw(); }));
             p.Children.Add(W.Wrap(fmts));
 
             // surfaced up front so a full all-PNG batch can't spend minutes before saying that nothing was reduced
