@@ -47,7 +47,7 @@ namespace PhotoSizer.Core
         /// </summary>
         static string KindOf(string path, BitmapDecoder decoder)
         {
-            string ext = System.IO.Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
+            string ext = Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
             if (ext is "jpg" or "jpe" or "jfif") ext = "jpeg";
             if (ext == "heif") ext = "heic";
             if (ext == "tif") ext = "tiff";
@@ -105,7 +105,7 @@ namespace PhotoSizer.Core
         /// </summary>
         static EngineException Unsupported(string path, Exception inner)
         {
-            string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+            string ext = Path.GetExtension(path).ToLowerInvariant();
             return new EngineException(ext is ".heic" or ".heif" ? "heic" : "unsupported", inner: inner);
         }
 
@@ -121,7 +121,7 @@ namespace PhotoSizer.Core
             {
                 try
                 {
-                    SixLabors.ImageSharp.IImageInfo m;
+                    IImageInfo m;
                     using (var f = File.OpenRead(path))
                         m = Image.Identify(WebpOnly, f) ?? throw new EngineException("unsupported");
                     info.Width = m.Width; info.Height = m.Height; info.Kind = "webp";
@@ -169,7 +169,7 @@ namespace PhotoSizer.Core
                     img.CopyPixelDataTo(pixels);
                     // WebP is always reported as having alpha, whatever its pixels hold.
                     hasAlpha = true;
-                    return Freeze(BitmapSource.Create(img.Width, img.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32,
+                    return Freeze(BitmapSource.Create(img.Width, img.Height, 96, 96, PixelFormats.Bgra32,
                                                       null, pixels, img.Width * 4));
                 }
 
@@ -181,26 +181,26 @@ namespace PhotoSizer.Core
                 int orient = Orientation(frame);
 
                 // Palette formats count as transparent when any palette entry has alpha below 255.
-                hasAlpha = frame.Format == System.Windows.Media.PixelFormats.Bgra32
-                        || frame.Format == System.Windows.Media.PixelFormats.Pbgra32
-                        || frame.Format == System.Windows.Media.PixelFormats.Rgba64
-                        || frame.Format == System.Windows.Media.PixelFormats.Prgba64
-                        || frame.Format == System.Windows.Media.PixelFormats.Rgba128Float
-                        || frame.Format == System.Windows.Media.PixelFormats.Prgba128Float
+                hasAlpha = frame.Format == PixelFormats.Bgra32
+                        || frame.Format == PixelFormats.Pbgra32
+                        || frame.Format == PixelFormats.Rgba64
+                        || frame.Format == PixelFormats.Prgba64
+                        || frame.Format == PixelFormats.Rgba128Float
+                        || frame.Format == PixelFormats.Prgba128Float
                         || frame.Palette is not null && frame.Format.BitsPerPixel <= 8 && HasTransparentColour(frame.Palette);
 
                 BitmapSource b = frame;
                 // Decode large photos at reduced size rather than materialising all
                 // the pixels; every caller immediately scales down anyway.
-                long pixels0 = (long)frame.PixelWidth * frame.PixelHeight;
-                while (pixels0 / ((long)sample * sample) > MaxPixels) sample *= 2;
+                long sourcePixels = (long)frame.PixelWidth * frame.PixelHeight;
+                while (sourcePixels / ((long)sample * sample) > MaxPixels) sample *= 2;
                 // sample doubles until the pixel count over sample² is at most MaxPixels. For
                 // example, 12000×9000 (108 MP) gives sample 2 (27 MP). Scaling first means the
                 // conversion and rotation below work on fewer pixels.
                 if (sample > 1) b = new TransformedBitmap(b, new ScaleTransform(1.0 / sample, 1.0 / sample));
 
                 // Converting before rotating gives Materialize a Bgra32 source.
-                b = new FormatConvertedBitmap(b, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+                b = new FormatConvertedBitmap(b, PixelFormats.Bgra32, null, 0);
                 if (orient != 0) b = new TransformedBitmap(b, new RotateTransform(orient));
 
                 // Materialize runs the whole decode chain once into a frozen buffer.
@@ -229,12 +229,12 @@ namespace PhotoSizer.Core
         public static BitmapSource Materialize(BitmapSource src)
         {
             // Bgra32 is 4 bytes per pixel, so the stride is exactly w*4 with no padding.
-            if (src.Format != System.Windows.Media.PixelFormats.Bgra32)
-                src = new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+            if (src.Format != PixelFormats.Bgra32)
+                src = new FormatConvertedBitmap(src, PixelFormats.Bgra32, null, 0);
             int w = src.PixelWidth, h = src.PixelHeight, stride = w * 4;
             var pixels = new byte[stride * h];
             src.CopyPixels(pixels, stride, 0);
-            return Freeze(BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pixels, stride));
+            return Freeze(BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, pixels, stride));
         }
 
         /// <summary>
@@ -253,8 +253,8 @@ namespace PhotoSizer.Core
                 int x = Clamp((int)Math.Round(c.L * b.PixelWidth), 0, b.PixelWidth - 1);
                 int y = Clamp((int)Math.Round(c.T * b.PixelHeight), 0, b.PixelHeight - 1);
                 int r = Clamp((int)Math.Round(c.R * b.PixelWidth), x + 1, b.PixelWidth);
-                int bo = Clamp((int)Math.Round(c.B * b.PixelHeight), y + 1, b.PixelHeight);
-                b = new CroppedBitmap(b, new Int32Rect(x, y, r - x, bo - y));
+                int bottom = Clamp((int)Math.Round(c.B * b.PixelHeight), y + 1, b.PixelHeight);
+                b = new CroppedBitmap(b, new Int32Rect(x, y, r - x, bottom - y));
             }
             // With nothing to do, the same instance comes back; otherwise a fresh copy.
             return ReferenceEquals(b, src) ? src : Materialize(b);
@@ -290,7 +290,7 @@ namespace PhotoSizer.Core
                     Buffer.BlockCopy(srcPx, sy * ss + sx * 4, outPx, y * w * 4 + x * 4, 4);
                 }
             }
-            return Freeze(BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32,
+            return Freeze(BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32,
                                               null, outPx, w * 4));
         }
 
@@ -309,8 +309,8 @@ namespace PhotoSizer.Core
         {
             int w = src.PixelWidth, h = src.PixelHeight, stride = w * 4;
             var px = new byte[stride * h];
-            (src.Format == System.Windows.Media.PixelFormats.Bgra32 ? src
-                : new FormatConvertedBitmap(src, System.Windows.Media.PixelFormats.Bgra32, null, 0)).CopyPixels(px, stride, 0);
+            (src.Format == PixelFormats.Bgra32 ? src
+                : new FormatConvertedBitmap(src, PixelFormats.Bgra32, null, 0)).CopyPixels(px, stride, 0);
             // Treats the channels as straight alpha: c' = (c·a + 255·(255−a)) / 255, truncated. So
             // a = 0 gives white, and a = 128 with c = 0 gives 127.
             for (int i = 0; i < px.Length; i += 4)
@@ -324,7 +324,7 @@ namespace PhotoSizer.Core
                     px[i + 3] = 255;
                 }
             }
-            return Freeze(BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, px, stride));
+            return Freeze(BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgra32, null, px, stride));
         }
 
         // ===== Encode ===========================================================
@@ -338,8 +338,8 @@ namespace PhotoSizer.Core
             {
                 int w = bmp.PixelWidth, h = bmp.PixelHeight, stride = w * 4;
                 var pixels = new byte[stride * h];
-                (bmp.Format == System.Windows.Media.PixelFormats.Bgra32 ? bmp
-                    : new FormatConvertedBitmap(bmp, System.Windows.Media.PixelFormats.Bgra32, null, 0))
+                (bmp.Format == PixelFormats.Bgra32 ? bmp
+                    : new FormatConvertedBitmap(bmp, PixelFormats.Bgra32, null, 0))
                     .CopyPixels(pixels, stride, 0);
                 using var img = Image.LoadPixelData<Bgra32>(WebpOnly, pixels, w, h);
                 // WebP output is always lossy.
@@ -357,7 +357,7 @@ namespace PhotoSizer.Core
                 enc = new JpegBitmapEncoder { QualityLevel = quality };
                 // JPEG has no alpha; this conversion discards it rather than compositing, so
                 // Flatten beforehand gives a white background.
-                bmp = new FormatConvertedBitmap(bmp, System.Windows.Media.PixelFormats.Bgr24, null, 0);
+                bmp = new FormatConvertedBitmap(bmp, PixelFormats.Bgr24, null, 0);
             }
             enc.Frames.Add(BitmapFrame.Create(bmp));
             enc.Save(ms);
@@ -373,7 +373,7 @@ namespace PhotoSizer.Core
                 using var img = Image.Load<Bgra32>(WebpOnly, data);
                 var px = new byte[img.Width * img.Height * 4];
                 img.CopyPixelDataTo(px);
-                return Preview(Freeze(BitmapSource.Create(img.Width, img.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32,
+                return Preview(Freeze(BitmapSource.Create(img.Width, img.Height, 96, 96, PixelFormats.Bgra32,
                                                null, px, img.Width * 4)), maxDim);
             }
             using var ms = new MemoryStream(data);
@@ -417,17 +417,17 @@ namespace PhotoSizer.Core
             {
                 folder ??= OutputFolder;
                 Directory.CreateDirectory(folder);
-                string target = System.IO.Path.Combine(folder, name);
+                string target = Path.Combine(folder, name);
                 // Tries "a.jpg", then "a (1).jpg", "a (2).jpg" and so on until a name is free.
                 for (int i = 1; File.Exists(target); i++)
-                    target = System.IO.Path.Combine(folder, $"{System.IO.Path.GetFileNameWithoutExtension(name)} ({i}){System.IO.Path.GetExtension(name)}");
+                    target = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)} ({i}){Path.GetExtension(name)}");
                 File.WriteAllBytes(target, data);
                 return target;
             }
             catch (Exception e) { throw new EngineException("save", inner: e); }
         }
 
-        public static string OutputFolder => System.IO.Path.Combine(
+        public static string OutputFolder => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "PhotoSizer");
 
     }
