@@ -275,7 +275,7 @@ namespace PhotoSizer {
             // flipped back to match the screen.
             BitmapSource image = w.FlowDirection == FlowDirection.RightToLeft
                 ? new TransformedBitmap(bitmap, new ScaleTransform(-1, 1))
-                : (BitmapSource)bitmap;
+                : bitmap;
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(image));
             using (FileStream stream = File.Create(path))

@@ -379,7 +379,7 @@ namespace PhotoSizer.Core
             using var ms = new MemoryStream(data);
             var frame = BitmapDecoder.Create(ms, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad).Frames[0];
             double k = Math.Min(1, (double)maxDim / Math.Max(frame.PixelWidth, frame.PixelHeight));
-            BitmapSource b = k < 1 ? new TransformedBitmap(frame, new ScaleTransform(k, k)) : (BitmapSource)frame;
+            BitmapSource b = k < 1 ? new TransformedBitmap(frame, new ScaleTransform(k, k)) : frame;
             return Materialize(b);
         }
 

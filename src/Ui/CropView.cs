@@ -58,7 +58,7 @@ namespace PhotoSizer.Ui
             Children.Add(header);
 
             // A full-photo crop is reported as null.
-            var applyButton = W.Button(L.T("apply"), () => { _apply(_turns, _rect.IsFull ? (CropRect?)null : _rect); Shell.I.Back(); });
+            var applyButton = W.Button(L.T("apply"), () => { _apply(_turns, _rect.IsFull ? null : _rect); Shell.I.Back(); });
             applyButton.Width = 320;
             var bar = W.Col(W.M(_size, 0, 0, 0, 10), _ratios, W.M(applyButton, top: 8));
             bar.Margin = new Thickness(24, 8, 24, 20);
@@ -99,7 +99,7 @@ namespace PhotoSizer.Ui
         /// its fractional height. For a 4000x3000 turned photo and a square crop, this is 1 * 3000
         /// / 4000 = 0.75. It depends on the turned size, so it changes after every quarter turn.
         /// </summary>
-        private double? K => _aspect.HasValue ? _aspect.Value * _turned.PixelHeight / _turned.PixelWidth : (double?)null;
+        private double? K => _aspect.HasValue ? _aspect.Value * _turned.PixelHeight / _turned.PixelWidth : null;
 
         private void Turn()
         {
@@ -264,6 +264,6 @@ namespace PhotoSizer.Ui
         internal void TestDrag(bool right, bool bottom, double dx, double dy)
         { _rect = _rect.DragCorner(dx, dy, right, bottom, K); Paint(); }
         internal void TestRatio(double? a) { _aspect = a; _rect = K.HasValue ? CropRect.Centered(K.Value) : CropRect.Full; DrawRatios(); Paint(); }
-        internal void TestApply() { _apply(_turns, _rect.IsFull ? (CropRect?)null : _rect); Shell.I.Back(); }
+        internal void TestApply() { _apply(_turns, _rect.IsFull ? null : _rect); Shell.I.Back(); }
     }
 }

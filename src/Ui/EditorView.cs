@@ -158,7 +158,7 @@ namespace PhotoSizer.Ui
             }
             // Only the typed side is passed, so Resize derives the other from the image. A
             // 4000×3000 image with width 1000 gives a height of about 750.
-            var d = Formats.Resize(_work.PixelWidth, _work.PixelHeight, width ? (int?)v : null, width ? (int?)null : v, null, true, 12000);
+            var d = Formats.Resize(_work.PixelWidth, _work.PixelHeight, width ? v : null, width ? null : v, null, true, 12000);
             var otherText = (width ? d.Height : d.Width).ToString();
             if (width) _h = otherText; else _w = otherText;
             // The partner is written only when its text differs. It is not focused, so its handler
@@ -185,9 +185,9 @@ namespace PhotoSizer.Ui
                     // is positive, otherwise the other one. Example: width edited last but empty,
                     // height 600, so height 600 drives.
                     var fromW = _widthLast ? w > 0 : h <= 0;
-                    s.Width = fromW ? w : (int?)null; s.Height = fromW ? (int?)null : h;
+                    s.Width = fromW ? w : null; s.Height = fromW ? null : h;
                 }
-                else { s.Width = w > 0 ? w : (int?)null; s.Height = h > 0 ? h : (int?)null; }
+                else { s.Width = w > 0 ? w : null; s.Height = h > 0 ? h : null; }
             }
             else if (s.Resize == ResizeKind.Percent)
             {

@@ -91,7 +91,7 @@ namespace PhotoSizer.Ui {
 
     private void Draw() {
       _head.Content = _running
-        ? (object)W.M(W.T(L.T("processing"), 20, true, null, true), 24, 20, 24, 6)
+        ? W.M(W.T(L.T("processing"), 20, true, null, true), 24, 20, 24, 6)
         : Shell.I.Header(L.T("result"));
       // The single-item layout is used even when that one item failed. SingleResult handles that
       // case.
