@@ -180,7 +180,7 @@ namespace PhotoSizer {
             RunView first = await WaitRun();
             JobResult r = first.FirstResult;
             // 100 KB here is 102,400 bytes.
-            Check(r != null && r.Outcome == Outcome.Target && r.Bytes <= 100 * 1024,
+            Check(r != null && r.Outcome == Outcome.Target && r.Bytes <= 100 * Formats.Kb,
                 "100 KB target met: " + (r == null ? "no result" : Formats.Bytes(r.Bytes) + " " + r.Size));
             await Snap("result");
 
@@ -213,7 +213,7 @@ namespace PhotoSizer {
             Check(chosen.HasValue && turns == 0, "Apply hands back the chosen crop");
 
             JobResult signature = Jobs.Run(src, new JobSpec { MaxKb = 20, Format = OutFormat.Jpeg, Crop = chosen }, CancellationToken.None);
-            Check(signature.Bytes <= 20 * 1024 && Math.Abs((double)signature.Size.Width / signature.Size.Height - 3) < 0.05,
+            Check(signature.Bytes <= 20 * Formats.Kb && Math.Abs((double)signature.Size.Width / signature.Size.Height - 3) < 0.05,
                 "cropped signature shape at 20 KB: " + Formats.Bytes(signature.Bytes) + " " + signature.Size);
             shell.GoHome();
 

@@ -40,7 +40,7 @@ namespace PhotoSizer.Core
             // Binary units with trailing zeros trimmed: 1536 → "1.5 KB", 2048 → "2 KB". Just under
             // 1 MB rounds up to "1024 KB".
             if (bytes < Mb) return Trim((bytes / (double)Kb).ToString("0.0", Inv)) + " KB";
-            return Trim((bytes / 1_048_576.0).ToString("0.00", Inv)) + " MB";
+            return Trim((bytes / (double)Mb).ToString("0.00", Inv)) + " MB";
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace PhotoSizer.Core
         /// <summary>
         /// Takes kilobytes: 500 → "500 KB", 1536 → "1.5 MB".
         /// </summary>
-        public static string Target(int kb) => kb < Kb ? $"{kb} KB" : Trim((kb / 1024.0).ToString("0.00", Inv)) + " MB";
+        public static string Target(int kb) => kb < Kb ? $"{kb} KB" : Trim((kb / (double)Kb).ToString("0.00", Inv)) + " MB";
 
         // ===== Formats ==========================================================
 

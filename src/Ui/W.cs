@@ -18,10 +18,10 @@ namespace PhotoSizer.Ui
     public static class W
     {
         /// <summary>Wraps a size/target/dimension in left-to-right marks so figures keep
-        /// their own reading order inside a Hebrew sentence.</summary>
+        /// their own reading order inside an Arabic sentence.</summary>
         public static string Ltr(string s) => "\u200E" + s + "\u200E";
         /// <summary>
-        /// Each figure is wrapped in marks, so a Hebrew sentence cannot reorder its digits and
+        /// Each figure is wrapped in marks, so an Arabic sentence cannot reorder its digits and
         /// units.
         /// </summary>
         public static string Size(long bytes) => Ltr(Formats.Bytes(bytes));
