@@ -86,8 +86,8 @@ namespace PhotoSizer.Ui
             // Panels and borders are also walked directly, since the visual tree can be empty
             // before the header is shown. A node may be reached twice, which only sets the same
             // brush again.
-            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(o); i++)
-                Recolour(System.Windows.Media.VisualTreeHelper.GetChild(o, i));
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(o); i++)
+                Recolour(VisualTreeHelper.GetChild(o, i));
             if (o is Panel p) foreach (var c in p.Children) if (c is DependencyObject d) Recolour(d);
             if (o is Border b && b.Child != null) Recolour(b.Child);
             if (o is TextBlock t) t.Foreground = Brushes.White;
