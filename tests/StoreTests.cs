@@ -8,7 +8,7 @@ namespace PhotoSizer.Tests
     public class StoreTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "photosizer-" + Guid.NewGuid().ToString("N"));
-        string File1 => Path.Combine(_dir, "sub", "settings.json");
+        string SettingsFile => Path.Combine(_dir, "sub", "settings.json");
 
         public void Dispose()
         {
@@ -18,14 +18,14 @@ namespace PhotoSizer.Tests
         [Fact]
         public void SettingsPresetsAndHistorySurviveANewStore()
         {
-            var store = new Store(File1);
+            var store = new Store(SettingsFile);
             store.S.Theme = "dark";
             store.S.Locale = "ar";
             Assert.True(store.AddPreset(300));
             store.AddHistory(new HistoryEntry { Name = "a.jpg", Bytes = 10 });
             store.AddHistory(new HistoryEntry { Name = "b.jpg", Bytes = 20, Width = 8, At = new DateTime(2026, 1, 2) });
 
-            var again = new Store(File1);
+            var again = new Store(SettingsFile);
             Assert.Equal("dark", again.S.Theme);
             Assert.Equal("ar", again.S.Locale);
             Assert.Equal(new[] { 300 }, again.S.MyPresets);
@@ -37,7 +37,7 @@ namespace PhotoSizer.Tests
         [Fact]
         public void AddPresetRefusesBuiltInAndRepeatedSizesAndKeepsOrder()
         {
-            var store = new Store(File1);
+            var store = new Store(SettingsFile);
             Assert.False(store.AddPreset(100));
             Assert.True(store.AddPreset(700));
             Assert.False(store.AddPreset(700));
@@ -48,9 +48,9 @@ namespace PhotoSizer.Tests
         [Fact]
         public void AnUnreadableFileGivesTheDefaults()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(File1));
-            File.WriteAllText(File1, "{ not json");
-            var store = new Store(File1);
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+            File.WriteAllText(SettingsFile, "{ not json");
+            var store = new Store(SettingsFile);
             Assert.Equal("system", store.S.Theme);
             Assert.Equal("en", store.S.Locale);
             Assert.Empty(store.S.MyPresets);
